@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 using Timer = System.Windows.Forms.Timer;
-using WexInstallerUpdater.Msi;
+using WexInstaller.Core.MSI;
 using WexInstallerUpdater.Zip;
 using System.Text.RegularExpressions;
 

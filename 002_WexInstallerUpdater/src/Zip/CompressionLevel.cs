@@ -1,0 +1,13 @@
+namespace WexInstallerUpdater.Zip
+{
+    /// <summary>
+    /// Compression level of a deflated zip item
+    /// </summary>
+    public enum CompressionLevel
+    {
+        SuperFast,
+        Fast,
+        Normal,
+        Maximum
+    }
+}
