@@ -98,7 +98,7 @@ namespace InstallerLauncher
     private static bool OldInstallerInstalled()
     {
       string upgradeCode = "{87973E15-B594-4EC5-B80F-6BBF4623E7C4}";
-      var productCode = new System.Text.StringBuilder();
+      var productCode = new System.Text.StringBuilder(39);
       uint productIndex = 0;
       // Enumerates by index until the call stops returning Success; two products give indexes 0
       // and 1, and the loop ends at 2.
