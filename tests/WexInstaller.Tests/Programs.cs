@@ -52,6 +52,52 @@ namespace WexInstaller.Tests
       Run("xdotool", "key " + key);
     }
 
+    /// <summary>
+    /// Builds a small package whose Manufacturer is set, with wixl.
+    /// </summary>
+    public static string BuildPackage(string folder)
+    {
+      File.WriteAllText(Path.Combine(folder, "readme.txt"), "sample");
+      File.WriteAllText(Path.Combine(folder, "sample.wxs"), @"<?xml version='1.0'?>
+<Wix xmlns='http://schemas.microsoft.com/wix/2006/wi'>
+  <Product Id='*' Name='Sample' Manufacturer='Sample Maker' Version='1.0.0' Language='1033' UpgradeCode='11111111-2222-3333-4444-555555555555'>
+    <Package InstallerVersion='200' Compressed='yes' />
+    <Media Id='1' Cabinet='sample.cab' EmbedCab='yes' />
+    <Directory Id='TARGETDIR' Name='SourceDir'><Directory Id='INSTALLDIR' Name='Sample'>
+      <Component Id='Readme' Guid='*'><File Id='Readme' Source='readme.txt' /></Component>
+    </Directory></Directory>
+    <Feature Id='Main' Level='1'><ComponentRef Id='Readme' /></Feature>
+  </Product>
+</Wix>");
+      string package = Path.Combine(folder, "sample.msi");
+      Assert.Equal(0, Run("wixl", "-o \"" + package + "\" \"" + Path.Combine(folder, "sample.wxs") + "\""));
+      return package;
+    }
+
+    /// <summary>
+    /// Starts a Python script or module that serves HTTP on 127.0.0.1 and waits until it answers.
+    /// </summary>
+    public static Process StartServer(string arguments, int port)
+    {
+      var server = Process.Start(new ProcessStartInfo("python3", arguments) { UseShellExecute = false, RedirectStandardError = true });
+      server.ErrorDataReceived += (sender, e) => { };
+      server.BeginErrorReadLine();
+      for (int i = 0; i < 100; i++)
+      {
+        try
+        {
+          new System.Net.Sockets.TcpClient("127.0.0.1", port).Close();
+          return server;
+        }
+        catch (System.Net.Sockets.SocketException)
+        {
+          Thread.Sleep(100);
+        }
+      }
+      server.Kill();
+      throw new InvalidOperationException("The server did not start.");
+    }
+
     public static int Run(string file, string arguments)
     {
       var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true });
