@@ -196,14 +196,14 @@ namespace WexInstallerUpdater
 		{
 			_tempFinalFile = _tempFile;
 
-			if (_isCommercial)
-			{
-				string tempPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-				_tempFinalFile = Path.Combine(tempPath, MoveZipFile(_tempFile, tempPath));
-			}
-
 			try
 			{
+				if (_isCommercial)
+				{
+					string tempPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+					_tempFinalFile = Path.Combine(tempPath, MoveZipFile(_tempFile, tempPath));
+				}
+
 				Exception msiError = CheckMsiFile(_tempFinalFile);
 				if (msiError != null)
 				{

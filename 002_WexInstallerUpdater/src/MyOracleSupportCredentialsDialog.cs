@@ -47,7 +47,7 @@ namespace WexInstallerUpdater
     {
       try
       {
-        var request = (HttpWebRequest) WebRequest.Create("https://updates.oracle.com/Orion/Services/download");
+        var request = (HttpWebRequest) WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["MosSignInUrl"]);
         request.AllowAutoRedirect = true; // take on redirect, where the site2pstoretoken will be retrieved
         // Use TLS 1.2 for the SecurityProtocol
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
