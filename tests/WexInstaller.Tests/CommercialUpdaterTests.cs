@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -9,17 +8,12 @@ using Compression = System.IO.Compression;
 
 namespace WexInstaller.Tests
 {
-  public class CommercialUpdaterTests : IDisposable
+  public class CommercialUpdaterTests : UpdaterTestsBase, IDisposable
   {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-    private readonly Dictionary<string, string> _environment = new Dictionary<string, string>();
-    private readonly string _package;
     private readonly Process _site;
 
     public CommercialUpdaterTests()
     {
-      Directory.CreateDirectory(_folder);
-      _package = Programs.BuildPackage(_folder);
       using (var zip = Compression.ZipFile.Open(Path.Combine(_folder, "package.zip"), Compression.ZipArchiveMode.Create))
       {
         Compression.ZipFileExtensions.CreateEntryFromFile(zip, _package, "sub/sample.msi");
@@ -28,8 +22,6 @@ namespace WexInstaller.Tests
       {
         Compression.ZipFileExtensions.CreateEntryFromFile(zip, Path.Combine(_folder, "readme.txt"), "readme.txt");
       }
-      _environment["PATH"] = Path.Combine(Programs.Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
-      _environment["MSIEXEC_STUB_LOG"] = Path.Combine(_folder, "msiexec.log");
       _site = Programs.StartServer(Path.Combine(Programs.Root, "stubs", "support_site.py") + " alice secret " + _folder, 80);
     }
 
@@ -40,8 +32,7 @@ namespace WexInstaller.Tests
 
     private Process StartSignedIn(string zip)
     {
-      var updater = Programs.Start(Path.Combine(Programs.Folder("002_WexInstallerUpdater"), "WexInstallerUpdater.exe"),
-        "http://127.0.0.1/" + zip + " " + MainForm.GetShaHash(_package) + " true", _environment);
+      var updater = StartUpdater("http://127.0.0.1/" + zip + " " + MainForm.GetShaHash(_package) + " true");
       Assert.Equal(0, Programs.Run("timeout", "60 xdotool search --sync --name \"^MOS Credentials$\""));
       Programs.Run("xdotool", "type alice");
       Programs.Run("xdotool", "key Tab");

@@ -38,7 +38,7 @@ namespace WexInstaller.Tests
       if (!process.WaitForExit(seconds * 1000))
       {
         process.Kill();
-        Assert.True(false, "The program did not end by itself.");
+        Assert.Fail("The program did not end by itself.");
       }
     }
 

@@ -9,31 +9,42 @@ using Xunit;
 
 namespace WexInstaller.Tests
 {
-  public class UpdaterTests : IDisposable
+  /// <summary>
+  /// A folder with a small package in it, and the updater's environment, with msiexec's stand-in.
+  /// </summary>
+  public abstract class UpdaterTestsBase
   {
-    private const int Port = 8731;
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-    private readonly Dictionary<string, string> _environment = new Dictionary<string, string>();
-    private readonly string _package;
-    private readonly Process _server;
+    protected readonly string _folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+    protected readonly Dictionary<string, string> _environment = new Dictionary<string, string>();
+    protected readonly string _package;
 
-    public UpdaterTests()
+    protected UpdaterTestsBase()
     {
       Directory.CreateDirectory(_folder);
       _package = Programs.BuildPackage(_folder);
       _environment["PATH"] = Path.Combine(Programs.Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
       _environment["MSIEXEC_STUB_LOG"] = Path.Combine(_folder, "msiexec.log");
+    }
+
+    protected Process StartUpdater(string arguments)
+    {
+      return Programs.Start(Path.Combine(Programs.Folder("002_WexInstallerUpdater"), "WexInstallerUpdater.exe"), arguments, _environment);
+    }
+  }
+
+  public class UpdaterTests : UpdaterTestsBase, IDisposable
+  {
+    private const int Port = 8731;
+    private readonly Process _server;
+
+    public UpdaterTests()
+    {
       _server = Programs.StartServer("-m http.server " + Port + " --bind 127.0.0.1 --directory " + _folder, Port);
     }
 
     public void Dispose()
     {
       _server.Kill();
-    }
-
-    private Process StartUpdater(string arguments)
-    {
-      return Programs.Start(Path.Combine(Programs.Folder("002_WexInstallerUpdater"), "WexInstallerUpdater.exe"), arguments, _environment);
     }
 
     [Fact]
