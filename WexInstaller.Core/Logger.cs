@@ -8,7 +8,7 @@ namespace WexInstaller.Core
     /// <summary>
     /// The log file, in the user's temp folder.
     /// </summary>
-    public static readonly string LogFile = Path.Combine(Path.GetTempPath(), "WexInstaller.log");
+    private static readonly string LogFile = Path.Combine(Path.GetTempPath(), "WexInstaller.log");
 
     /// <summary>
     /// Appends the time, the exception's type, message and stack trace to the log file.

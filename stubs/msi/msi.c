@@ -59,8 +59,9 @@ uint32_t MsiEnumRelatedProductsW(const gunichar2 *upgradeCode, uint32_t reserved
   {
     if (g_ascii_strcasecmp(upgrade[i], code) != 0 || index-- != 0) continue;
     /* The caller's buffer holds the 38 characters of a product code and the terminator. */
-    for (int c = 0; c < PRODUCT_CODE_LENGTH; c++) productBuf[c] = product[i][c];
-    productBuf[PRODUCT_CODE_LENGTH] = 0;
+    int c = 0;
+    for (; c < PRODUCT_CODE_LENGTH && product[i][c]; c++) productBuf[c] = product[i][c];
+    productBuf[c] = 0;
     result = ERROR_SUCCESS;
     break;
   }
