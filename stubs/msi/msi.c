@@ -21,18 +21,20 @@
 #define INSTALLUILEVEL_DEFAULT 1
 #define PRODUCT_CODE_LENGTH 38
 #define MAX_HANDLES 64
+#define MAX_PRODUCTS 256
 
 static int ui_level = INSTALLUILEVEL_DEFAULT;
 static LibmsiDatabase *handles[MAX_HANDLES];
+static char upgrade[MAX_PRODUCTS][64], product[MAX_PRODUCTS][64];
 
 /* Reads the products file into upgrade[i], product[i]; returns the number of lines read. */
-static int read_products(char upgrade[][64], char product[][64], int max)
+static int read_products(void)
 {
   const char *path = getenv("MSI_STUB_PRODUCTS");
   FILE *file = path ? fopen(path, "r") : NULL;
   int count = 0;
   if (!file) return 0;
-  while (count < max && fscanf(file, "%63s %63s", upgrade[count], product[count]) == 2) count++;
+  while (count < MAX_PRODUCTS && fscanf(file, "%63s %63s", upgrade[count], product[count]) == 2) count++;
   fclose(file);
   return count;
 }
@@ -51,8 +53,7 @@ uint32_t MsiSetInternalUI(uint32_t level, void *window)
 
 uint32_t MsiEnumRelatedProductsW(const gunichar2 *upgradeCode, uint32_t reserved, uint32_t index, gunichar2 *productBuf)
 {
-  static char upgrade[256][64], product[256][64];
-  int count = read_products(upgrade, product, 256);
+  int count = read_products();
   char *code = to_utf8(upgradeCode);
   uint32_t result = ERROR_NO_MORE_ITEMS;
   for (int i = 0; i < count; i++)
@@ -71,8 +72,7 @@ uint32_t MsiEnumRelatedProductsW(const gunichar2 *upgradeCode, uint32_t reserved
 
 uint32_t MsiConfigureProductExW(const gunichar2 *productCode, int level, int state, const gunichar2 *commandLine)
 {
-  static char upgrade[256][64], product[256][64];
-  int count = read_products(upgrade, product, 256);
+  int count = read_products();
   char *code = to_utf8(productCode), *command = to_utf8(commandLine);
   int found = 0;
   for (int i = 0; i < count; i++) found += g_ascii_strcasecmp(product[i], code) == 0;

@@ -33,7 +33,7 @@ namespace WexInstaller.Tests
     private Process StartSignedIn(string zip)
     {
       var updater = StartUpdater("http://127.0.0.1/" + zip + " " + MainForm.GetShaHash(_package) + " true");
-      Assert.Equal(0, Programs.Run("timeout", "60 xdotool search --sync --name \"^MOS Credentials$\""));
+      Programs.WaitForWindow("MOS Credentials");
       Programs.Run("xdotool", "type alice");
       Programs.Run("xdotool", "key Tab");
       Programs.Run("xdotool", "type secret");

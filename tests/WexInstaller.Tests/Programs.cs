@@ -47,7 +47,7 @@ namespace WexInstaller.Tests
     /// </summary>
     public static void PressWhenShown(string windowText, string key = "Return")
     {
-      Assert.Equal(0, Run("timeout", "60 xdotool search --sync --name \"^" + windowText + "$\""));
+      WaitForWindow(windowText);
       Thread.Sleep(500);
       Run("xdotool", "key " + key);
     }
@@ -96,6 +96,14 @@ namespace WexInstaller.Tests
       }
       server.Kill();
       throw new InvalidOperationException("The server did not start.");
+    }
+
+    /// <summary>
+    /// Waits up to a minute for a window with that text.
+    /// </summary>
+    public static void WaitForWindow(string windowText)
+    {
+      Assert.Equal(0, Run("timeout", "60 xdotool search --sync --name \"^" + windowText + "$\""));
     }
 
     public static int Run(string file, string arguments)
