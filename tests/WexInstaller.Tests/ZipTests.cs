@@ -64,19 +64,27 @@ namespace WexInstaller.Tests
       var last = events.Last();
       Assert.Equal(ExtractProgressEventType.AfterExtractGroup, last.EventType);
       Assert.Equal(4, last.ExtractedItemsQty);
+      Assert.Equal(2508, last.ExtractedBytes);
+      Assert.All(events, e => Assert.True(e.ExtractedBytes <= e.TotalBytesToExtract));
       Assert.Equal(4, events.Count(e => e.EventType == ExtractProgressEventType.AfterExtractItem));
-      // b.txt's 2500 bytes come in writes of 1024, 1024 and 452.
-      Assert.Equal(3, events.Count(e => e.EventType == ExtractProgressEventType.DuringExtractBytesWritten && e.CurrentZipFileItem.Name == "sub/b.txt"));
+      // b.txt's 2500 bytes come in writes of 1024, 1024 and 452, after a.txt's 6.
+      Assert.Equal(new long[] { 1030, 2054, 2506 }, events.Where(e => e.EventType == ExtractProgressEventType.DuringExtractBytesWritten && e.CurrentZipFileItem.Name == "sub/b.txt").Select(e => e.ExtractedBytes));
 
+      // The added item is named by the path it is added from.
+      string added = Path.Combine(_folder, "added.txt");
+      File.WriteAllText(added, "added");
       using (var zip = new ZipFile(ZipArchive.OpenOnFile(zipPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None, false)))
       {
-        zip.AddFile("added.txt");
+        zip.AddFile(added);
         zip.RemoveFile("a.txt");
+        Assert.DoesNotContain("a.txt", zip.FileNames);
       }
       using (var zip = ZipFile.Read(zipPath))
       {
-        Assert.Equal(new[] { "sub/b.txt", "sub/deep/c.txt", "sub/empty/", "added.txt" }, zip.FileNames);
+        Assert.Equal(new[] { "sub/b.txt", "sub/deep/c.txt", "sub/empty/", added }, zip.FileNames);
+        zip.ExtractItem(added, target);
       }
+      Assert.Equal("added", File.ReadAllText(target + added));
     }
 
     [Fact]
@@ -92,6 +100,8 @@ namespace WexInstaller.Tests
       }
       Assert.Equal(5, events.First().TotalBytesToExtract);
       Assert.Equal(2, events.Last().ExtractedItemsQty);
+      Assert.Equal(5, events.Last().ExtractedBytes);
+      Assert.All(events, e => Assert.True(e.ExtractedBytes <= e.TotalBytesToExtract));
     }
 
     [Fact]

@@ -48,7 +48,7 @@ namespace WexInstallerUpdater.Zip
             _archive = new Compression.ZipArchive(stream, readOnly ? Compression.ZipArchiveMode.Read : Compression.ZipArchiveMode.Update);
             for (int i = 0; i < _archive.Entries.Count; i++)
             {
-                _files.Add(new ZipArchiveItemInfo(_archive.Entries[i], (CompressionMethodEnum)stored[i][1], (DeflateOptionEnum)((stored[i][0] >> 1) & 3)));
+                _files.Add(new ZipArchiveItemInfo(_archive.Entries[i], (CompressionMethodEnum)stored[i][1], (DeflateOptionEnum)((stored[i][0] >> 1) & 3), _archive.Entries[i].Length));
             }
         }
 
@@ -107,7 +107,14 @@ namespace WexInstallerUpdater.Zip
             else if (deflateOption == DeflateOptionEnum.Fast || deflateOption == DeflateOptionEnum.SuperFast)
                 level = Compression.CompressionLevel.Fastest;
 
-            var item = new ZipArchiveItemInfo(_archive.CreateEntry(fileName, level), compressionMethod, deflateOption);
+            byte[] contents = File.ReadAllBytes(fileName);
+            var entry = _archive.CreateEntry(fileName, level);
+            using (var stream = entry.Open())
+            {
+                stream.Write(contents, 0, contents.Length);
+            }
+            // The entry's Length is unavailable once it is written, so the file's length goes with it.
+            var item = new ZipArchiveItemInfo(entry, compressionMethod, deflateOption, contents.Length);
             _files.Add(item);
             return item;
         }
@@ -131,9 +138,12 @@ namespace WexInstallerUpdater.Zip
         {
             internal Compression.ZipArchiveEntry Entry { get; private set; }
 
-            internal ZipArchiveItemInfo(Compression.ZipArchiveEntry entry, CompressionMethodEnum compressionMethod, DeflateOptionEnum deflateOption)
+            private long _length;
+
+            internal ZipArchiveItemInfo(Compression.ZipArchiveEntry entry, CompressionMethodEnum compressionMethod, DeflateOptionEnum deflateOption, long length)
             {
                 Entry = entry;
+                _length = length;
                 CompressionMethod = compressionMethod;
                 DeflateOption = deflateOption;
             }
@@ -166,7 +176,7 @@ namespace WexInstallerUpdater.Zip
             /// </summary>
             public Stream GetStream(FileMode mode, FileAccess access)
             {
-                return new EntryStream(Entry);
+                return new EntryStream(Entry, _length);
             }
         }
 
@@ -174,10 +184,12 @@ namespace WexInstallerUpdater.Zip
         {
             private Compression.ZipArchiveEntry _entry;
             private Stream _stream;
+            private long _length;
 
-            public EntryStream(Compression.ZipArchiveEntry entry)
+            public EntryStream(Compression.ZipArchiveEntry entry, long length)
             {
                 _entry = entry;
+                _length = length;
             }
 
             private Stream Opened
@@ -194,7 +206,7 @@ namespace WexInstallerUpdater.Zip
             /// </summary>
             public override long Length
             {
-                get { return _stream != null && _stream.CanSeek ? _stream.Length : _entry.Length; }
+                get { return _stream != null && _stream.CanSeek ? _stream.Length : _length; }
             }
 
             public override long Position

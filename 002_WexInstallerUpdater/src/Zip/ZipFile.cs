@@ -140,7 +140,6 @@ namespace WexInstallerUpdater.Zip
             {
                 case ExtractProgressEventType.BeforeExtractItem:
                 case ExtractProgressEventType.AfterExtractItem:
-                case ExtractProgressEventType.DuringExtractBytesWritten:
                     _extractedBytesSoFar += ea.ExtractedBytes;
                     break;
                 default:
@@ -148,8 +147,9 @@ namespace WexInstallerUpdater.Zip
             }
 
             // The same args object goes back to the raising item, which reads Cancel from it after
-            // this handler returns.
-            ea.ExtractedBytes = _extractedBytesSoFar;
+            // this handler returns. A during-write event adds its item's running total to the
+            // bytes of the items finished before it.
+            ea.ExtractedBytes = _extractedBytesSoFar + (ea.EventType == ExtractProgressEventType.DuringExtractBytesWritten ? ea.ExtractedBytes : 0);
             ea.ExtractedItemsQty = _extractedItemsSoFar;
             ea.TotalBytesToExtract = _extractingBytesInGroup;
             ea.TotalItemsQty = _extractingItemsInGroup;
@@ -284,6 +284,7 @@ namespace WexInstallerUpdater.Zip
         public void RemoveFile(string name)
         {
             _zipArchive.DeleteFile(name);
+            _zipItems.Remove(name);
         }
         #endregion
 
