@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using WexInstallerUpdater.Zip;
 using Xunit;
 using Compression = System.IO.Compression;

@@ -171,8 +171,8 @@ namespace WexInstallerUpdater.Zip
             public DeflateOptionEnum DeflateOption { get; private set; }
 
             /// <summary>
-            /// A stream on the entry's uncompressed data; the entry is opened at the first read or
-            /// write, so until then the stream costs nothing. It is read-only in a read-only archive.
+            /// A read-only stream on the entry's uncompressed data; the entry is opened at the first
+            /// read, so until then the stream costs nothing.
             /// </summary>
             public Stream GetStream(FileMode mode, FileAccess access)
             {
@@ -199,14 +199,14 @@ namespace WexInstallerUpdater.Zip
 
             public override bool CanRead { get { return true; } }
             public override bool CanSeek { get { return false; } }
-            public override bool CanWrite { get { return _entry.Archive.Mode != Compression.ZipArchiveMode.Read; } }
+            public override bool CanWrite { get { return false; } }
 
             /// <summary>
             /// The entry's uncompressed size.
             /// </summary>
             public override long Length
             {
-                get { return _stream != null && _stream.CanSeek ? _stream.Length : _length; }
+                get { return _length; }
             }
 
             public override long Position
@@ -222,7 +222,7 @@ namespace WexInstallerUpdater.Zip
 
             public override void Write(byte[] buffer, int offset, int count)
             {
-                Opened.Write(buffer, offset, count);
+                throw new NotSupportedException();
             }
 
             public override void Flush()
