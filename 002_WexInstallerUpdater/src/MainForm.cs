@@ -96,6 +96,8 @@ namespace WexInstallerUpdater
 		private void DownloadFailed()
 		{
 			DownloadTimeOutTimer.Stop();
+			// The failure is reported here, so the cancellation does not report it again.
+			_webClient.DownloadFileCompleted -= DownloadFileCompleted;
 			_webClient.CancelAsync();
 			MessageBox.Show(Properties.Resources.DownloadErrorContactSupportOrRaiseBugText);
 			CloseForm();
@@ -361,7 +363,8 @@ namespace WexInstallerUpdater
 					if (MessageBox.Show(Properties.Resources.WaitForExitQuestionText, Properties.Resources.WaitForExitTitleText,
 							MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.No)
 					{
-						this.Close();
+						_killProcessTimer.Stop();
+						CloseForm();
 						_processingTimer = false;
 						return;
 					}

@@ -104,6 +104,35 @@ namespace WexInstaller.Tests
     }
 
     [Fact]
+    public void ACancelStopsTheItemAndTheRestOfTheGroup()
+    {
+      string zipPath = MakeZip("a.txt", "aaa", "b.txt", new string('b', 2500), "c.txt", "cc");
+      string target = Path.Combine(_folder, "out");
+      var events = new List<ExtractProgressEventArgs>();
+      using (var zip = ZipFile.Read(zipPath))
+      {
+        zip.ExtractProgress += (sender, e) =>
+        {
+          events.Add(e);
+          e.Cancel = e.EventType == ExtractProgressEventType.DuringExtractBytesWritten && e.CurrentZipFileItem.Name == "b.txt";
+        };
+        zip.ExtractAll(target);
+      }
+      Assert.Equal("aaa", File.ReadAllText(Path.Combine(target, "a.txt")));
+      Assert.False(File.Exists(Path.Combine(target, "b.txt")));
+      Assert.False(File.Exists(Path.Combine(target, "c.txt")));
+      Assert.Equal(1, events.Last().ExtractedItemsQty);
+
+      // A cancel before the item starts writes nothing.
+      using (var zip = ZipFile.Read(zipPath))
+      {
+        zip.ExtractProgress += (sender, e) => e.Cancel = e.EventType == ExtractProgressEventType.BeforeExtractItem;
+        zip.ExtractItem("c.txt", target);
+      }
+      Assert.False(File.Exists(Path.Combine(target, "c.txt")));
+    }
+
+    [Fact]
     public void RejectsUnknownNamesEmptyTargetsAndPathsLeavingTheTarget()
     {
       string zipPath = MakeZip("a.txt", "a", "../evil.txt", "evil");

@@ -165,8 +165,9 @@ namespace WexInstallerUpdater.Zip
         /// <param name="targetPath">The traget/destination folder for the items to extract</param>
         private void OnBeforeExtractGroup(string targetPath, int itemsInGroup, long totalBytesInGroup)
         {
-            // Counters restart at zero for every group, so figures from an earlier extraction do
-            // not carry into this one.
+            // Counters and the cancel flag restart for every group, so figures from an earlier
+            // extraction do not carry into this one.
+            _extractOperationCanceled = false;
             _extractedBytesSoFar = 0;
             _extractedItemsSoFar = 0;
             _extractingBytesInGroup = totalBytesInGroup;
@@ -304,6 +305,10 @@ namespace WexInstallerUpdater.Zip
 
             foreach (ZipFileItem zipFile in this.ZipItems)
             {
+                // A cancel from any event stops the group before the next item.
+                if (_extractOperationCanceled)
+                    break;
+
                 // The forwarder is attached only while this item extracts. A ZipException from
                 // Extract leaves the loop, so the remaining items, the detach and the after-group
                 // event are skipped.
@@ -312,8 +317,9 @@ namespace WexInstallerUpdater.Zip
                 zipFile.ExtractProgress -= ZipItemExtractProgress;
 
                 // Counted after the item finishes, so the third item's events report 2 items
-                // extracted.
-                _extractedItemsSoFar++;
+                // extracted. An item whose extraction was canceled is not counted.
+                if (!_extractOperationCanceled)
+                    _extractedItemsSoFar++;
             }
 
             OnAfterExtractGroup(targetPath);
@@ -369,6 +375,8 @@ namespace WexInstallerUpdater.Zip
 
             foreach (string itemName in itemNames)
             {
+                if (_extractOperationCanceled)
+                    break;
                 if (namesNotFound.Contains(itemName))
                     continue;
 
@@ -377,7 +385,8 @@ namespace WexInstallerUpdater.Zip
                 zipItem.Extract(targetPath);
                 zipItem.ExtractProgress -= ZipItemExtractProgress;
 
-                _extractedItemsSoFar++;
+                if (!_extractOperationCanceled)
+                    _extractedItemsSoFar++;
             }
 
             OnAfterExtractGroup(targetPath);

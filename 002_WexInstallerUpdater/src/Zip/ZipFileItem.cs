@@ -10,8 +10,8 @@ namespace WexInstallerUpdater.Zip
     {
         #region Fields...
         /// <summary>
-        /// Opened once in the constructor and closed at the end of a file extraction; nothing here
-        /// reopens it.
+        /// Opened once in the constructor and closed at the end of a file extraction or when an
+        /// extraction fails; nothing here reopens it.
         /// </summary>
         private Stream _zipFileStream;
 
@@ -163,9 +163,9 @@ namespace WexInstallerUpdater.Zip
         {
             // Events are raised only when someone is subscribed. ZipFile attaches its forwarder
             // only for the duration of each Extract call.
+            _extractOperationCanceled = false;
             if (ExtractProgress != null)
             {
-                _extractOperationCanceled = false;
                 ExtractProgressEventArgs ea = ExtractProgressEventArgs.BeforeExtractItem(this, targetPath);
            
                 this.ExtractProgress(this, ea);
@@ -214,6 +214,8 @@ namespace WexInstallerUpdater.Zip
             // Raised outside the try, so an exception from a handler here or in OnAfterExtract
             // reaches the caller unwrapped.
             OnBeforeExtract(targetPath);
+            if (_extractOperationCanceled)
+                return;
 
             try
             {
@@ -239,20 +241,20 @@ namespace WexInstallerUpdater.Zip
                         dirInfo.Create();
 
                     int read;
-                    int sum = (int)this.FileSize;
+                    long sum = this.FileSize;
                     int sumWritten = 0;
                     var buffer = new byte[1024];
                     long bytesExtractedSoFar = 0;
 
                     using (Stream file = new FileStream(fileInfo.FullName, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
-                        // Copies in chunks of up to 1024 bytes and stops at FileSize or at the end
-                        // of the stream, whichever comes first. A stream shorter than FileSize
-                        // leaves a shorter file without an error. E.g. 2500 bytes are copied as
-                        // 1024, 1024 and 452.
+                        // Copies in chunks of up to 1024 bytes and stops at FileSize, at the end
+                        // of the stream or at a cancel from a progress handler, whichever comes
+                        // first. A stream shorter than FileSize leaves a shorter file without an
+                        // error. E.g. 2500 bytes are copied as 1024, 1024 and 452.
                         while (sum > 0)
                         {
-                            int recordLen = Math.Min(sum, 1024);
+                            int recordLen = (int)Math.Min(sum, 1024);
                             read = _zipFileStream.Read(buffer, 0, recordLen);
                             if (read == 0)
                                 break;                                                        
@@ -264,6 +266,8 @@ namespace WexInstallerUpdater.Zip
 
                             // raise the ExtractProgress event
                             OnBytesExtracted(targetPath, bytesExtractedSoFar);
+                            if (_extractOperationCanceled)
+                                break;
                             
                             sumWritten += read;
                             sum -= read;
@@ -271,6 +275,9 @@ namespace WexInstallerUpdater.Zip
                         file.Flush();
                         file.Close();
                     }
+                    // A canceled extraction leaves no partial file behind.
+                    if (_extractOperationCanceled)
+                        fileInfo.Delete();
 
                     // Only file entries close the stream; directory entries leave it open.
                     _zipFileStream.Close();
@@ -278,11 +285,13 @@ namespace WexInstallerUpdater.Zip
             }
             catch(Exception ex)
             {
+                _zipFileStream.Close();
                 throw new ZipException("Error when extracting file from Zip archive", ex);
             }
 
-            // Skipped when extraction throws, so no after-item event follows a failure.
-            OnAfterExtract(targetPath);
+            // Skipped when extraction throws or is canceled, so no after-item event follows either.
+            if (!_extractOperationCanceled)
+                OnAfterExtract(targetPath);
 
         }
         /// <summary>
