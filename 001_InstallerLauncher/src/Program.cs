@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace InstallerLauncher
@@ -123,9 +124,10 @@ namespace InstallerLauncher
       string argString = "";
       if (argList.Count() > 1)
       {
-        // Index 0 is the executable path, and each remaining argument gets a leading space.
+        // Index 0 is the executable path, and each remaining argument gets a leading space and
+        // quotes, its quotes and the backslashes before them or the end escaped, so it stays one.
         for (int i = 1; i < argList.Count(); i++)
-          argString += " " + argList[i];
+          argString += " \"" + Regex.Replace(Regex.Replace(argList[i], @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
       }
 
       System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = newExecPath, Arguments = argString });
