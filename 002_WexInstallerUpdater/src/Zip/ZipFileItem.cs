@@ -161,9 +161,9 @@ namespace WexInstallerUpdater.Zip
         /// <param name="targetPath">Folder path where this file will be extracted to</param>
         private void OnBeforeExtract(string targetPath)
         {
+            _extractOperationCanceled = false;
             // Events are raised only when someone is subscribed. ZipFile attaches its forwarder
             // only for the duration of each Extract call.
-            _extractOperationCanceled = false;
             if (ExtractProgress != null)
             {
                 ExtractProgressEventArgs ea = ExtractProgressEventArgs.BeforeExtractItem(this, targetPath);
