@@ -24,13 +24,13 @@ namespace InstallerLauncher
 
         mainForm = new MainForm();
         // The work starts once the dialog is visible, and closing the form makes Run return.
-        mainForm.Shown += f_Shown;
+        mainForm.Shown += MainForm_Shown;
         Application.Run(mainForm);
       }
       LaunchInstaller();
     }
 
-    private static void f_Shown(object sender, EventArgs e)
+    private static void MainForm_Shown(object sender, EventArgs e)
     {
       // Order matters: the cache is copied out of the old home folder, which is deleted last.
       CopyFileCache();
@@ -72,7 +72,7 @@ namespace InstallerLauncher
       // failure.
       WexInstaller.Core.MSI.MsiInterop.MsiSetInternalUI(WexInstaller.Core.MSI.InstallUILevel.None, IntPtr.Zero);
       var result = WexInstaller.Core.MSI.MsiInterop.MsiConfigureProductEx(code, WexInstaller.Core.MSI.InstallLevel.Default, WexInstaller.Core.MSI.InstallState.Default,
-        string.Format("REMOVE=ALL REBOOT=ReallySuppress"));
+        "REMOVE=ALL REBOOT=ReallySuppress");
       if (result != WexInstaller.Core.MSI.MSIEnumError.Success) return false;
       return true;
     }
@@ -117,8 +117,7 @@ namespace InstallerLauncher
     private static void LaunchInstaller()
     {
       var execPath = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
-      string newExecPath;
-      newExecPath = System.IO.Path.Combine(execPath, "MySQLInstaller.exe");
+      var newExecPath = System.IO.Path.Combine(execPath, "MySQLInstaller.exe");
 
       var argList = Environment.GetCommandLineArgs();
       string argString = "";
