@@ -60,10 +60,10 @@ namespace WexInstallerUpdater
 			_webClient = new CookieAwareWebClient();
 			if (_isCommercial)
 			{
-				MyOracleSupportCredentialsDialog _MOSCredentialsDialog = new MyOracleSupportCredentialsDialog();
-				if (_MOSCredentialsDialog.ShowDialog(this) == DialogResult.OK)
+				MyOracleSupportCredentialsDialog mosCredentialsDialog = new MyOracleSupportCredentialsDialog();
+				if (mosCredentialsDialog.ShowDialog(this) == DialogResult.OK)
 				{
-					_mosCookies = _MOSCredentialsDialog.MosCookies;
+					_mosCookies = mosCredentialsDialog.MosCookies;
 					_webClient.CookieContainer = _mosCookies;
 				}
 				else
@@ -309,7 +309,7 @@ namespace WexInstallerUpdater
 				Stream fileStream = new FileStream(pathName, FileMode.Open);
 				var hash = shaM.ComputeHash(fileStream);
 				fileStream.Close();
-				sha1 = BitConverter.ToString(hash).Replace("-", ""); ;
+				sha1 = BitConverter.ToString(hash).Replace("-", "");
 			}
 			catch (Exception)
 			{
@@ -347,8 +347,8 @@ namespace WexInstallerUpdater
 			}
 			_processingTimer = true;
 			//get any processes with the name MySQLInstaller
-			var iProcs = Process.GetProcessesByName("MySQLInstaller");
-			if (iProcs.Length == 0)
+			var installerProcesses = Process.GetProcessesByName("MySQLInstaller");
+			if (installerProcesses.Length == 0)
 			{
 				_killProcessTimer.Stop();
 				Install();
@@ -381,9 +381,9 @@ namespace WexInstallerUpdater
 						SetStatusText(StatusLabel.Text + ".");
 					}
 					_counter++;
-					foreach (var iMProcess in iProcs)
+					foreach (var installerProcess in installerProcesses)
 					{
-						iMProcess.Kill();
+						installerProcess.Kill();
 					}
 				}
 			}

@@ -14,7 +14,7 @@ namespace WexInstallerUpdater
 				Application.EnableVisualStyles();
 				Application.SetCompatibleTextRenderingDefault(false);
 				var hash = args.Length == 4 ? args[2] : null;
-				var commercial = (args.Length == 4) && (((args[3].ToLower() == "true") || (args[3] == "1")));
+				var commercial = args.Length == 4 && (args[3].ToLower() == "true" || args[3] == "1");
 				Application.Run(new MainForm(args[1], hash, commercial));
 			}
 			else
