@@ -12,7 +12,7 @@ namespace WexInstallerUpdater
   public class MyOracleSupportCredentialsDialog : Form
   {
     private System.ComponentModel.IContainer components;
-    private PictureBox SideFramePictureLabel;
+    private PictureBox SideFramePictureBox;
     private FlowLayoutPanel FooterAreaFlowLayoutPanel;
     private Button DialogCancelButton;
     private Button OkButton;
@@ -196,11 +196,11 @@ namespace WexInstallerUpdater
       this.PasswordLabel = new Label();
       this.UsernameTextBox = new TextBox();
       this.UsernameLabel = new Label();
-      this.SideFramePictureLabel = new PictureBox();
+      this.SideFramePictureBox = new PictureBox();
       this.FooterAreaFlowLayoutPanel.SuspendLayout();
       this.AuthenticationResultPanel.SuspendLayout();
       ((System.ComponentModel.ISupportInitialize)(this.AuthenticationResultPictureBox)).BeginInit();
-      ((System.ComponentModel.ISupportInitialize)(this.SideFramePictureLabel)).BeginInit();
+      ((System.ComponentModel.ISupportInitialize)(this.SideFramePictureBox)).BeginInit();
       this.SuspendLayout();
       // 
       // FooterAreaFlowLayoutPanel
@@ -342,15 +342,15 @@ namespace WexInstallerUpdater
       this.UsernameLabel.TabIndex = 2;
       this.UsernameLabel.Text = "User Name:";
       // 
-      // SideFramePictureLabel
+      // SideFramePictureBox
       // 
-      this.SideFramePictureLabel.Dock = DockStyle.Left;
-      this.SideFramePictureLabel.Image = Resources.SidebarBackground;
-      this.SideFramePictureLabel.Location = new Point(0, 0);
-      this.SideFramePictureLabel.Name = "SideFramePictureLabel";
-      this.SideFramePictureLabel.Size = new Size(219, 449);
-      this.SideFramePictureLabel.TabIndex = 0;
-      this.SideFramePictureLabel.TabStop = false;
+      this.SideFramePictureBox.Dock = DockStyle.Left;
+      this.SideFramePictureBox.Image = Resources.SidebarBackground;
+      this.SideFramePictureBox.Location = new Point(0, 0);
+      this.SideFramePictureBox.Name = "SideFramePictureBox";
+      this.SideFramePictureBox.Size = new Size(219, 449);
+      this.SideFramePictureBox.TabIndex = 0;
+      this.SideFramePictureBox.TabStop = false;
       // 
       // MyOracleSupportCredentialsDialog
       // 
@@ -368,7 +368,7 @@ namespace WexInstallerUpdater
       this.Controls.Add(this.AuthenticationDisclaimerLabel);
       this.Controls.Add(this.CaptionLabel);
       this.Controls.Add(this.FooterAreaFlowLayoutPanel);
-      this.Controls.Add(this.SideFramePictureLabel);
+      this.Controls.Add(this.SideFramePictureBox);
       this.Font = new Font("Segoe UI", 9F, FontStyle.Regular, GraphicsUnit.Point, 0);
       this.FormBorderStyle = FormBorderStyle.FixedDialog;
       this.Icon = (Icon)resources.GetObject("$this.Icon");
@@ -381,7 +381,7 @@ namespace WexInstallerUpdater
       this.AuthenticationResultPanel.ResumeLayout(false);
       this.AuthenticationResultPanel.PerformLayout();
       ((System.ComponentModel.ISupportInitialize)(this.AuthenticationResultPictureBox)).EndInit();
-      ((System.ComponentModel.ISupportInitialize)(this.SideFramePictureLabel)).EndInit();
+      ((System.ComponentModel.ISupportInitialize)(this.SideFramePictureBox)).EndInit();
       this.ResumeLayout(false);
       this.PerformLayout();
     }
