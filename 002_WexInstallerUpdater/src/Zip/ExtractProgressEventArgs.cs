@@ -93,14 +93,12 @@ namespace WexInstallerUpdater.Zip
         /// </summary>
         public static ExtractProgressEventArgs BeforeExtractItem(ZipFileItem zipFileItem, string targetPath)
         {
-            ExtractProgressEventArgs ea = new ExtractProgressEventArgs(zipFileItem.ParentZipFileName, targetPath, ExtractProgressEventType.BeforeExtractItem)
+            return new ExtractProgressEventArgs(zipFileItem.ParentZipFileName, targetPath, ExtractProgressEventType.BeforeExtractItem)
             {
                 CurrentZipFileItem = zipFileItem,
                 TotalBytesToExtract = zipFileItem.FileSize,
                 TotalItemsQty = 1
             };
-
-            return ea;
         }
         public static ExtractProgressEventArgs AfterExtractItem(ZipFileItem zipFileItem, string targetPath)
         {
@@ -121,14 +119,12 @@ namespace WexInstallerUpdater.Zip
         /// </summary>
         public static ExtractProgressEventArgs BytesExtracted(ZipFileItem zipFileItem, string targetPath, long extractedBytes, long totalBytes)
         {
-            ExtractProgressEventArgs ea = new ExtractProgressEventArgs(zipFileItem.ParentZipFileName, targetPath, ExtractProgressEventType.DuringExtractBytesWritten)
+            return new ExtractProgressEventArgs(zipFileItem.ParentZipFileName, targetPath, ExtractProgressEventType.DuringExtractBytesWritten)
             {
                 CurrentZipFileItem = zipFileItem,
                 ExtractedBytes = extractedBytes,
                 TotalBytesToExtract = totalBytes
             };
-            
-            return ea;
         }
         public static ExtractProgressEventArgs BeforeExtractGroup(string zipFileName, string targetPath, int itemsQuantity, long totalBytes)
         {

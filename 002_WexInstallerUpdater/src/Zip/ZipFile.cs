@@ -67,9 +67,7 @@ namespace WexInstallerUpdater.Zip
             // same time.
             ZipArchive archive = ZipArchive.OpenOnFile(fileName, FileMode.Open, FileAccess.Read, FileShare.Read, false);
 
-            ZipFile zipFile = new ZipFile(archive);
-
-            return zipFile;
+            return new ZipFile(archive);
         }
         /// <summary>
         /// DeflateN, DeflateX and any unlisted value fall back to Deflated; only None maps to

@@ -242,7 +242,6 @@ namespace WexInstallerUpdater.Zip
 
                     int read;
                     long sum = this.FileSize;
-                    int sumWritten = 0;
                     var buffer = new byte[1024];
                     long bytesExtractedSoFar = 0;
 
@@ -254,7 +253,7 @@ namespace WexInstallerUpdater.Zip
                         // error. E.g. 2500 bytes are copied as 1024, 1024 and 452.
                         while (sum > 0)
                         {
-                            int recordLen = (int)Math.Min(sum, 1024);
+                            int recordLen = (int)Math.Min(sum, buffer.Length);
                             read = _zipFileStream.Read(buffer, 0, recordLen);
                             if (read == 0)
                                 break;                                                        
@@ -269,7 +268,6 @@ namespace WexInstallerUpdater.Zip
                             if (_extractOperationCanceled)
                                 break;
                             
-                            sumWritten += read;
                             sum -= read;
                         }
                         file.Flush();
